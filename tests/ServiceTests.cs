@@ -43,14 +43,24 @@ namespace PassPort.Tests
 		}
 
 		/// <summary>
+		/// Reads PassPort.log while the workers may still write to it.
+		/// </summary>
+		static string Log()
+		{
+			using (StreamReader log = new StreamReader(new FileStream(Beside("PassPort.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) {
+				return log.ReadToEnd();
+			}
+		}
+
+		/// <summary>
 		/// Waits up to 5 s for PassPort.log to hold the text.
 		/// </summary>
 		static void WaitForLog(string text)
 		{
-			for (int i = 0; i < 100 && !File.ReadAllText(Beside("PassPort.log")).Contains(text); i++) {
+			for (int i = 0; i < 100 && !Log().Contains(text); i++) {
 				Thread.Sleep(50);
 			}
-			StringAssert.Contains(text, File.ReadAllText(Beside("PassPort.log")));
+			StringAssert.Contains(text, Log());
 		}
 
 		/// <summary>
@@ -178,7 +188,7 @@ namespace PassPort.Tests
 			File.Delete(Beside("PassPort.log"));
 			PortForwarder.Init();
 			PortForwarder.ShutDown();
-			string log = File.ReadAllText(Beside("PassPort.log"));
+			string log = Log();
 			StringAssert.Contains("No configuration file found. No socket to bind!", log);
 			StringAssert.DoesNotContain("Forwarding", log);
 			StringAssert.Contains("Passport stopped", log);
