@@ -14,6 +14,7 @@ internal class DebugLog
         public void debug_EventLog(int p_debug_level, string p_format, params object[] p_args)
         {
             mut.WaitOne();
+            try {
          EventLog log = new EventLog ("Application");                         
          // Level 1 is logged as Error and 2 as Warning; any other value, including 0 or negatives,
          // is logged as Information.
@@ -29,7 +30,9 @@ internal class DebugLog
                    EventLog.WriteEntry("PassPort", string.Format(p_format, p_args), EventLogEntryType.Information);                         
                    break;                                                 
          }
-         mut.ReleaseMutex();
+            } finally {
+                mut.ReleaseMutex();
+            }
 
         }
         

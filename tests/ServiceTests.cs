@@ -163,10 +163,12 @@ namespace PassPort.Tests
 			taken.Start();
 			int takenPort = ((IPEndPoint) taken.LocalEndpoint).Port, port = FreePort(SocketType.Stream, ProtocolType.Tcp);
 			WriteConfig(Forward(takenPort, FreePort(SocketType.Stream, ProtocolType.Tcp), "tcp"),
-			            Forward(port, FreePort(SocketType.Stream, ProtocolType.Tcp), "tcp"));
+			            Forward(port, FreePort(SocketType.Stream, ProtocolType.Tcp), "tcp"),
+			            "<Forward><Source port=\"none\" /><Target address=\"127.0.0.1\" port=\"9\" /></Forward>");
 			PortForwarder.Init();
 			try {
 				WaitForLog("Cannot bind tcp 127.0.0.1:" + takenPort);
+				WaitForLog("Invalid port in tcp :none ==> 127.0.0.1:9");
 				WaitForLog("Forwarding tcp 127.0.0.1:" + port);
 				// The target refuses, so each client's connection is closed, and the forward goes on.
 				for (int i = 0; i < 2; i++) {
@@ -192,6 +194,23 @@ namespace PassPort.Tests
 			StringAssert.Contains("No configuration file found. No socket to bind!", log);
 			StringAssert.DoesNotContain("Forwarding", log);
 			StringAssert.Contains("Passport stopped", log);
+		}
+
+		[Test]
+		public void LogIsFreedWhenTheEventLogFails()
+		{
+			File.Delete(Beside("PassPortConfig.xml"));
+			// Mono's EventLog refuses an event log type it does not know.
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "none of its types");
+			try {
+				Assert.Throws<NotSupportedException>(PortForwarder.Init);
+				Thread other = new Thread(delegate() { Assert.Throws<NotSupportedException>(PortForwarder.ShutDown); });
+				other.IsBackground = true;
+				other.Start();
+				Assert.IsTrue(other.Join(5000), "the log stays locked");
+			} finally {
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+			}
 		}
 
 		[Test]

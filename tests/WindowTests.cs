@@ -69,13 +69,13 @@ namespace PassPort.Tests
 				addEnabledForBadPort = Find<Button>(page, "AddButton").Enabled;
 				Fill(page, "", "9001", "127.0.0.1", "9002", "tcp");
 				Click(page, "AddButton");
-				Fill(page, "127.0.0.1", "9003", "127.0.0.1", "9004", "udp");
+				Fill(page, "", "900", "127.0.0.1", "9004", "udp");
 				Click(page, "AddButton");
 				forwards.SelectedIndex = forwards.FindString("9001");
 				populatedTargetPort = Find<TextBox>(page, "TargetPort").Text;
 				Find<TextBox>(page, "TargetPort").Text = "9005";
 				Click(page, "AddButton");
-				forwards.SelectedIndex = forwards.FindString("127.0.0.1:9003");
+				forwards.SelectedIndex = forwards.FindString("900 ");
 				Click(page, "RemoveButton");
 				Click(page, "OkButton");
 			});
@@ -86,7 +86,10 @@ namespace PassPort.Tests
 			Assert.AreEqual("<PassPort><Forward><Source port=\"9001\" /><Target address=\"127.0.0.1\" port=\"9005\" />" +
 			                "<Protocol type=\"tcp\" /></Forward></PassPort>", saved.DocumentElement.OuterXml);
 
-			// Reopened, it lists the saved forward; a removal closed with Cancel is not saved.
+			// Reopened, it lists the saved forward and one without Protocol as TCP; a removal
+			// closed with Cancel is not saved.
+			File.WriteAllText(ConfigFile, saved.OuterXml.Replace("</PassPort>",
+				"<Forward><Source port=\"9007\" /><Target address=\"127.0.0.1\" port=\"9008\" /></Forward></PassPort>"));
 			ConfigPage reopened = new ConfigPage();
 			object[] listed = null;
 			ShowDialog(reopened, delegate {
@@ -96,9 +99,9 @@ namespace PassPort.Tests
 				Click(reopened, "RemoveButton");
 				Click(reopened, "CancelButton");
 			});
-			CollectionAssert.AreEqual(new object[] { "9001 ==> 127.0.0.1:9005 tcp" }, listed);
+			CollectionAssert.AreEqual(new object[] { "9001 ==> 127.0.0.1:9005 tcp", "9007 ==> 127.0.0.1:9008 tcp" }, listed);
 			saved.Load(ConfigFile);
-			Assert.AreEqual(1, saved.GetElementsByTagName("Forward").Count);
+			Assert.AreEqual(2, saved.GetElementsByTagName("Forward").Count);
 		}
 
 		[Test]

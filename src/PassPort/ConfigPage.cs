@@ -317,7 +317,8 @@ namespace PassPort
 		{
 			if (((TextBox) sender).Text.Equals("port") ||
 				((TextBox) sender).Text.Equals("interface address") ||
-				((TextBox) sender).Text.Equals("host address"))
+				((TextBox) sender).Text.Equals("host address") ||
+				((TextBox) sender).Text.Equals("本机的ip，不能为127.0.0.1"))
 			{
 				((TextBox) sender).Clear();
 			}
@@ -329,10 +330,10 @@ namespace PassPort
 			ForwardInfo proposedForwardInfo = new ForwardInfo(SourceHost.Text, SourcePort.Text, TargetHost.Text, TargetPort.Text, combo_protocol.Text);
 
 			String sourcePartDisplayLine = proposedForwardInfo.SourcePartDisplayLine();
-			// FindString does a case-insensitive prefix match, so an existing entry whose display
-			// line starts with the same source part is replaced rather than duplicated. This is
+			// FindString does a case-insensitive prefix match; with the arrow after it, only an
+			// existing entry with the same source part is replaced rather than duplicated. This is
 			// how editing an entry works.
-			int matchingIndex = forwardsList.FindString(sourcePartDisplayLine);
+			int matchingIndex = forwardsList.FindString(sourcePartDisplayLine + " ==> ");
 			if (matchingIndex >= 0)
 			{
 				forwardsList.Items.RemoveAt(matchingIndex);
@@ -414,13 +415,14 @@ namespace PassPort
 			for (int i = 0; i < forwardsNodelist.Count; i++)
 			{
 				XmlElement forward = (XmlElement) forwardsNodelist.Item(i);
-				// Each Forward element is expected to hold Source, Target and Protocol children.
+				// Each Forward element is expected to hold Source and Target children; without
+				// Protocol it is TCP, as for the service.
 				XmlElement source = (XmlElement) forward.GetElementsByTagName("Source").Item(0);
 				XmlElement target = (XmlElement) forward.GetElementsByTagName("Target").Item(0);
             XmlElement protocol = (XmlElement)forward.GetElementsByTagName("Protocol").Item(0);
 
 				ForwardInfo info = new ForwardInfo(source.GetAttribute("address"), source.GetAttribute("port"),
-												   target.GetAttribute("address"), target.GetAttribute("port"), protocol.GetAttribute("type"));
+												   target.GetAttribute("address"), target.GetAttribute("port"), protocol != null ? protocol.GetAttribute("type") : "tcp");
 				Forwards.Items.Add(info.ToDisplayLine());
 			}
 		}

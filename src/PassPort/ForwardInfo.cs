@@ -178,7 +178,8 @@ namespace PassPort
 				}
 			}
 			
-			return true;
+			ushort number;
+			return UInt16.TryParse(port, out number) && number != 0;
 		}
 		
 		/// <summary>

@@ -32,8 +32,9 @@ namespace PassPort {
             this.srcPort = srcPort;
             this.trgAddr = trgAddr;
             this.trgPort = trgPort;
-            // A rule without a Protocol element arrives here as null and defaults to TCP.
-            if(proto != null) {
+            // A rule without a Protocol element or its type arrives here as null or empty and
+            // defaults to TCP.
+            if(!String.IsNullOrEmpty(proto)) {
                 this.proto = proto;
             } else {
                 this.proto = "tcp";
@@ -45,26 +46,33 @@ namespace PassPort {
 		}
 
         public unsafe void Run() {
-            
+            int src, trg;
+            // A port that is missing or not a number ends this rule's worker only.
+            if (!Int32.TryParse(srcPort, out src) || !Int32.TryParse(trgPort, out trg)) {
+                Module1.debug(1, "Invalid port in " + proto + " " + srcAddr + ":" + srcPort + " ==> " + trgAddr + ":" + trgPort);
+                return;
+            }
             // Only the exact lowercase "tcp" selects TCP; any other value, such as "TCP" or "udp",
             // takes the UDP branch.
             if (proto == "tcp") {
                 IntPtr iS = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(trgAddr);
                 IntPtr iSA = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(srcAddr);
-                // Int32.Parse throws on a non-numeric port. This runs on the worker thread, so
-                // only that rule's worker fails.
                 Module1.tcpRun((sbyte*)iSA.ToPointer(),
-                                        Int32.Parse(srcPort),
+                                        src,
                                         (sbyte*)iS.ToPointer(),
-                                        Int32.Parse(trgPort));
+                                        trg);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(iS);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(iSA);
             }
             else {
                 IntPtr iS = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(trgAddr);
                 IntPtr iSA = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(srcAddr);
                 Module1.udpRun((sbyte*)iSA.ToPointer(),
-                                        Int32.Parse(srcPort),
+                                        src,
                                         (sbyte*)iS.ToPointer(),
-                                        Int32.Parse(trgPort));
+                                        trg);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(iS);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(iSA);
             }
         }
 
@@ -126,6 +134,8 @@ namespace PassPort {
 				forwarder.Join();
 			}
 			forwarders.Clear();
+			Module1.CloseHandle(h_Shutdown_Event);
+			h_Shutdown_Event = null;
 
             Module1.debug(3, "Passport stopped");
         }
