@@ -212,7 +212,7 @@ namespace PassPort
 			this.combo_protocol.Name = "combo_protocol";
 			this.combo_protocol.Size = new System.Drawing.Size(80, 20);
 			this.combo_protocol.TabIndex = 5;
-			this.combo_protocol.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
+			this.combo_protocol.SelectedIndexChanged += new System.EventHandler(this.combo_protocol_SelectedIndexChanged);
 			this.combo_protocol.TextChanged += new System.EventHandler(this.ValidateAddresses);
 			// 
 			// groupBox1
@@ -427,7 +427,7 @@ namespace PassPort
 			}
 		}
 
-		private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+		private void combo_protocol_SelectedIndexChanged(object sender, EventArgs e)
 		{
 		
 		}

@@ -185,9 +185,9 @@ namespace PassPort
 		/// <summary>
 		/// Exact lowercase match, so "TCP" fails.
 		/// </summary>
-		public static bool ValidProto(string port) {
+		public static bool ValidProto(string proto) {
 			
-			if (port != "tcp" && port != "udp") {
+			if (proto != "tcp" && proto != "udp") {
 				return false;
 			}
 

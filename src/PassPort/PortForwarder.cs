@@ -122,11 +122,11 @@ namespace PassPort {
             // Signalled before the waits below, because those waits have no timeout.
             Module1.SetEvent(h_Shutdown_Event);
             
-            foreach (int threadId in oldThreads) {
+            foreach (int threadHandle in oldThreads) {
 				// uint.MaxValue is the Win32 INFINITE timeout, so this blocks until the handle is
 				// signalled.
-				Module1.WaitForSingleObject((void*)threadId,uint.MaxValue);
-				Module1.CloseHandle((void*)threadId);
+				Module1.WaitForSingleObject((void*)threadHandle,uint.MaxValue);
+				Module1.CloseHandle((void*)threadHandle);
 			}
 			oldThreads.Clear();
 			
