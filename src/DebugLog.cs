@@ -15,7 +15,6 @@ internal class DebugLog
         {
             mut.WaitOne();
             try {
-         EventLog log = new EventLog ("Application");                         
          // Level 1 is logged as Error and 2 as Warning; any other value, including 0 or negatives,
          // is logged as Information.
          switch (p_debug_level)                                           

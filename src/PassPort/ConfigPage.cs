@@ -47,7 +47,6 @@ namespace PassPort
 
 		private void InitializeComponent()
 		{
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ConfigPage));
 			this.ForwardsFrame = new System.Windows.Forms.GroupBox();
 			this.RemoveButton = new System.Windows.Forms.Button();
 			this.Forwards = new System.Windows.Forms.ListBox();

@@ -140,7 +140,7 @@ namespace PassPort {
             Module1.debug(3, "Passport stopped");
         }
 		
-        protected virtual void Dispose([MarshalAs (UnmanagedType.U1)] bool disposing) {
+        protected virtual void Dispose(bool disposing) {
             if (disposing) { 
 				Cleanup();
             }
